@@ -237,14 +237,14 @@ namespace obveza.Transport
                 if (info.AckRequest) Request.HttpRequest.Headers.Add("Ack-Request", "true");
             }
 
+            // An empty body throws before the request stream is opened, so no request is started
+            // for that message and no connection is left waiting for it.
+            if (item.Data == null || item.Data.Length == 0)
+            {
+                throw new SvkTransportException(string.Format(Resources.trnsEmptyMessageException, item.Id));
+            }
             using (Stream request = Request.GetRequestStream())
             {
-                // An empty body throws once the request stream is open, so no body is written for
-                // that message.
-                if (item.Data == null || item.Data.Length == 0)
-                {
-                    throw new SvkTransportException(string.Format(Resources.trnsEmptyMessageException, item.Id));
-                }
                 request.Write(item.Data, 0, item.Data.Length);
             }
         }

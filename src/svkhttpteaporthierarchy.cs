@@ -392,7 +392,7 @@ namespace obveza.Transport
 
                 if (!string.IsNullOrEmpty(Filename))
                 {
-                    msg.Filename = Filename;
+                    msg.Filename = Encoding.UTF8.GetString(Convert.FromBase64String(Filename));
                 }
 
                 // Content-Type is matched by substring after lowering its case, e.g.
