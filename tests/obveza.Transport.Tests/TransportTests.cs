@@ -126,7 +126,7 @@ namespace obveza.Transport.Tests
         [Fact]
         public void HostSwitchingAndSendErrors()
         {
-            string main = freeHost(), closed = freeHost(), reserve = freeHost();
+            string main = freeHost(), closed = freeHost(), reserve = freeHost(), other = freeHost();
 
             // Every host down: the writer goes back to the main host and doQuery gives the error.
             HttpUrlReserveList list = new HttpUrlReserveList(main, closed);
@@ -138,9 +138,10 @@ namespace obveza.Transport.Tests
 
             using (startServer(main, reserve))
             using (startServer(reserve))
+            using (startServer(other))
             {
-                // A 301 names the second reserve host, which is chosen over the closed first one.
-                sent = putThroughList(gate(main), new HttpUrlReserveList(main, closed + ";" + reserve), out writer);
+                // A 301 names the second reserve host, which is chosen over the next one in the list.
+                sent = putThroughList(gate(main), new HttpUrlReserveList(main, other + ";" + reserve), out writer);
                 Assert.True(sent.Processed);
                 Assert.Equal("http://" + reserve + "/box", writer.BaseUri.ToString());
 
