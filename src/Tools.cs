@@ -78,17 +78,12 @@ namespace obveza.Tools
 
     public static class ComputerInformation
     {
-        /// <summary>
-        /// The library's name and version and the OS version, e.g. obveza.Transport/1.0.0.0 (Unix 6.1.0.0).
-        /// </summary>
-        public static string FullSoftwareVersion
-        {
-            get
-            {
-                AssemblyName name = typeof(ComputerInformation).Assembly.GetName();
+        private static readonly AssemblyName Library = typeof(ComputerInformation).Assembly.GetName();
 
-                return $"{name.Name}/{name.Version} ({Environment.OSVersion})";
-            }
-        }
+        /// <summary>
+        /// The library's name and version and the OS version, e.g. obveza.Transport/1.0.0.0 (Unix 6.1.0.0);
+        /// made once, since every request carries it.
+        /// </summary>
+        public static string FullSoftwareVersion { get; } = $"{Library.Name}/{Library.Version} ({Environment.OSVersion})";
     }
 }

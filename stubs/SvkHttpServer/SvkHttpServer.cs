@@ -125,12 +125,13 @@ namespace obveza.Stubs
                 case "Post":
                     MemoryStream body = new MemoryStream();
                     string fileName = request.Headers["LegacyTransport-FileName"];
+                    string contentType = request.ContentType ?? string.Empty;
 
                     request.InputStream.CopyTo(body);
                     mailbox.Add(new Message
                     {
                         Id = Guid.NewGuid().ToString(),
-                        Format = (request.ContentType ?? string.Empty).Substring((request.ContentType ?? string.Empty).IndexOf('/') + 1).ToUpperInvariant(),
+                        Format = contentType.Substring(contentType.IndexOf('/') + 1).ToUpperInvariant(),
                         FileName = fileName == null ? null : Encoding.UTF8.GetString(Convert.FromBase64String(fileName)),
                         Data = body.ToArray()
                     });
