@@ -253,9 +253,9 @@ namespace obveza.Transport
             return true;
         }
         /// <summary>
-        /// Only a 301 whose Location header exactly equals the main or a reserved address is
-        /// followed. Any other status, a missing header or an unknown address returns false, and
-        /// the next host is used instead.
+        /// Only a 301 whose Location header names the main or a reserved address, bare or as a
+        /// full address, is followed. Any other status, a missing header or an unknown address
+        /// returns false, and the next host is used instead.
         /// </summary>
         private bool redirectBy(HttpWebResponse response)
         {
@@ -271,7 +271,7 @@ namespace obveza.Transport
                 return false;
             }
 
-            if (HostReserveList.ChooseHost(newLocation))
+            if (HostReserveList.ChooseHost(HttpUrlReserveList.GetHostFromAddress(newLocation)))
             {
                 ObvezaLog.PrintArgs(LogMsgTypes.Warning, "redirect", Resources.trnsRedirectedAfterHTTP301, newLocation);
 
