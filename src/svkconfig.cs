@@ -213,30 +213,24 @@ namespace obveza.Transport
 
         public string mqAdrTo()
         {
-            string s = string.Format("svk-mq://{0}:{1}/{2}/{3}/{4}/{5}/{6}",
+            return string.Format("svk-mq://{0}:{1}/{2}/{3}/{4}/{5}/{6}",
                                         Server, Port, Channel, Manager, QueueTo, ManagerReply, QueueReply);
-
-            return s;
         }
 
         public string mqAdrFrom()
         {
-            string s = string.Format("svk-mq://{0}:{1}/{2}/{3}/{4}",
+            return string.Format("svk-mq://{0}:{1}/{2}/{3}/{4}",
                                         Server, Port, Channel, Manager, QueueFrom);
-
-            return s;
         }
 
         public string httpAdrTo()
         {
-            string s = "svk-http://" + httpServerTo;
-            return s;
+            return "svk-http://" + httpServerTo;
         }
 
         public string httpAdrFrom()
         {
-            string s = "svk-http://" + httpServerFrom;
-            return s;
+            return "svk-http://" + httpServerFrom;
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace obveza.Transport
             request.KeepAlive = true;
             request.Pipelined = true;
             request.Method = "GET";
-            request.Timeout = Convert.ToInt32(_svkConfiguration.TimeOut) * 1000;
+            request.Timeout = _svkConfiguration.TimeOut * 1000;
 
             #region Proxy
             if (_svkConfiguration.ProxyUse)
