@@ -493,7 +493,7 @@ namespace obveza.Transport
 
                 while (true)
                 {
-                    int read = responseStream.Read(buffer, 0, 2048);
+                    int read = responseStream.Read(buffer, 0, buffer.Length);
 
                     if (read == 0)
                     {
